@@ -6,23 +6,20 @@ using System.IO;
 using Oracle.ManagedDataAccess.Client;
 using Xunit;
 
-// Each test runs the built program in a working folder of its own, against the tables it fills.
+// Each test runs the built program in a working folder of its own, against the rows it puts in.
 public class ResendTests
 {
     static readonly string Program = Path.Combine(AppContext.BaseDirectory, "ZalmeLia");
-    static readonly string ConnectString = ConfigurationManager.OpenExeConfiguration(Program + ".dll")
-        .AppSettings.Settings["connectString"].Value;
+    static readonly string ConnectString = ConfigurationManager.OpenExeConfiguration(Program + ".dll").AppSettings.Settings["connectString"].Value;
     readonly string work = Directory.CreateTempSubdirectory().FullName;
 
     public ResendTests()
     {
         Directory.CreateDirectory(Path.Combine(work, "edoc"));
-        Sql("DELETE FROM EDOC_VB_EDXML_DETAIL");
-        Sql("DELETE FROM EDOC_VB_EDXML");
-        Sql("DELETE FROM EDOC_DM_DONVI");
-        Sql("INSERT INTO EDOC_DM_DONVI (MA_DINH_DANH, LOAI_LIEN_THONG) VALUES ('G', 1)");
-        Sql("INSERT INTO EDOC_DM_DONVI (MA_DINH_DANH, LOAI_LIEN_THONG) VALUES ('V', 3)");
-        Sql("INSERT INTO EDOC_DM_DONVI (MA_DINH_DANH, LOAI_LIEN_THONG) VALUES ('N', 1)");
+        foreach (string table in new[] { "EDOC_VB_EDXML_DETAIL", "EDOC_VB_EDXML", "EDOC_DM_DONVI" })
+            Sql("DELETE FROM " + table);
+        foreach (string unit in new[] { "'G', 1", "'V', 3", "'N', 1" })
+            Sql($"INSERT INTO EDOC_DM_DONVI (MA_DINH_DANH, LOAI_LIEN_THONG) VALUES ({unit})");
     }
 
     static void Sql(string sql)
@@ -44,7 +41,7 @@ public class ResendTests
         }
     }
 
-    // A document waiting in EDOC_VB_EDXML with one detail row to the receiver; its file holds the content, if any.
+    // A waiting document with one detail row to the receiver, and its file unless content is null.
     void Document(int maVb, string receiver, string content)
     {
         Sql($"INSERT INTO EDOC_VB_EDXML (MA_VB, TEN_FILE_EDOC, MA_DINH_DANH_GUI, SO_HIEU, NGAY_BAN_HANH, LOAI_LIEN_THONG, TRANG_THAI) VALUES ({maVb}, 'vb{maVb}.edxml', 'G', 'SH{maVb}', '01/02/2024', 0, 0)");
@@ -55,8 +52,7 @@ public class ResendTests
 
     string Run()
     {
-        ProcessStartInfo start = new ProcessStartInfo(Program) { WorkingDirectory = work, RedirectStandardInput = true, RedirectStandardOutput = true };
-        using (Process run = Process.Start(start))
+        using (Process run = Process.Start(new ProcessStartInfo(Program) { WorkingDirectory = work, RedirectStandardInput = true, RedirectStandardOutput = true }))
         {
             run.StandardInput.Close();
             string output = run.StandardOutput.ReadToEnd();
@@ -67,12 +63,9 @@ public class ResendTests
 
     static void AssertState(int maVb, int loaiLienThong, int trangThai, int detailTrangThai)
     {
-        DataRow vb = Row($"SELECT LOAI_LIEN_THONG, TRANG_THAI FROM EDOC_VB_EDXML WHERE MA_VB = {maVb}");
-        DataRow detail = Row($"SELECT TRANG_THAI, NGAY_XU_LY FROM EDOC_VB_EDXML_DETAIL WHERE MA_VB = {maVb}");
-        Assert.Equal(loaiLienThong, Convert.ToInt32(vb["LOAI_LIEN_THONG"]));
-        Assert.Equal(trangThai, Convert.ToInt32(vb["TRANG_THAI"]));
-        Assert.Equal(detailTrangThai, Convert.ToInt32(detail["TRANG_THAI"]));
-        Assert.Equal(detailTrangThai == 7, detail["NGAY_XU_LY"] != DBNull.Value);
+        DataRow row = Row($"SELECT T.LOAI_LIEN_THONG, T.TRANG_THAI, D.TRANG_THAI AS D_TRANG_THAI, D.NGAY_XU_LY FROM EDOC_VB_EDXML T JOIN EDOC_VB_EDXML_DETAIL D ON D.MA_VB = T.MA_VB WHERE T.MA_VB = {maVb}");
+        Assert.Equal(new[] { loaiLienThong, trangThai, detailTrangThai }, new[] { Convert.ToInt32(row[0]), Convert.ToInt32(row[1]), Convert.ToInt32(row[2]) });
+        Assert.Equal(detailTrangThai == 7, row["NGAY_XU_LY"] != DBNull.Value);
     }
 
     [Fact]
@@ -85,8 +78,7 @@ public class ResendTests
 
         foreach (int maVb in new[] { 1, 2 })
         {
-            Assert.Contains($"vb{maVb}.edxml : SH{maVb} : 01/02/2024", output);
-            Assert.Contains($"SH{maVb} : OK", output);
+            Assert.Contains($"vb{maVb}.edxml : SH{maVb} : 01/02/2024{Environment.NewLine}SH{maVb} : OK", output);
             AssertState(maVb, 2, 7, 7);
             Assert.Equal($"<edXML>{maVb}</edXML>", File.ReadAllText(Path.Combine(work, "vpcp", $"vb{maVb}.edxml")));
         }
@@ -114,9 +106,7 @@ public class ResendTests
     {
         Document(1, "N", "<edXML>1</edXML>");
 
-        string output = Run();
-
-        Assert.DoesNotContain("vb1.edxml", output);
+        Assert.DoesNotContain("vb1.edxml", Run());
         AssertState(1, 0, 0, 0);
         Assert.False(Directory.Exists(Path.Combine(work, "vpcp")));
     }
