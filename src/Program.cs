@@ -84,6 +84,7 @@ namespace ZalmeLia
             catch (Exception ex)
             {
                 string error = ex.Message;
+                throw;
             }
             finally
             {
@@ -123,6 +124,7 @@ namespace ZalmeLia
             catch (Exception ex)
             {
                 string error = ex.Message;
+                throw;
             }
             finally
             {

@@ -102,6 +102,23 @@ public class ResendTests
     }
 
     [Fact]
+    public void ReportsNoSuccessWhenTheOutcomeIsNotRecorded()
+    {
+        Document(8, "V", "<edXML>8</edXML>");
+        Document(9, "V", "<edXML>9</edXML>");
+        // The database refuses to record document 8, and then the details of document 9.
+        foreach (var (table, soHieu) in new[] { ("EDOC_VB_EDXML", "SH8"), ("EDOC_VB_EDXML_DETAIL", "SH9") })
+            Sql($"CREATE TRIGGER {table}_FAILS BEFORE UPDATE ON {table} FOR EACH ROW BEGIN IF NEW.SO_HIEU = '{soHieu}' THEN SIGNAL SQLSTATE '45000'; END IF; END;");
+
+        string output = Run();
+        Sql("DROP TRIGGER EDOC_VB_EDXML_FAILS; DROP TRIGGER EDOC_VB_EDXML_DETAIL_FAILS");
+
+        Assert.DoesNotContain(": OK", output);
+        AssertState(8, 0, 0, 0);
+        AssertState(9, 2, 0, 0);
+    }
+
+    [Fact]
     public void LeavesOutADocumentToAUnitThatIsNotLinked()
     {
         Document(1, "N", "<edXML>1</edXML>");
