@@ -81,11 +81,6 @@ namespace ZalmeLia
                 conn.Open();
                 command.ExecuteNonQuery();
             }
-            catch (Exception ex)
-            {
-                string error = ex.Message;
-                throw;
-            }
             finally
             {
                 // Clear the parameters.
@@ -120,11 +115,6 @@ namespace ZalmeLia
             {
                 conn.Open();
                 command.ExecuteNonQuery();
-            }
-            catch (Exception ex)
-            {
-                string error = ex.Message;
-                throw;
             }
             finally
             {
@@ -184,7 +174,6 @@ namespace ZalmeLia
                 try
                 {
                     SendEdocResponse response = service.sendEdoc(json.getJson(), dir + "/" + fileName);
-                    string status = response.status;
                     if (string.Equals(response.status, "OK"))
                     {
                         UpdateSendEdXML(MA_DINH_DANH_GUI, SO_HIEU, NGAY_BAN_HANH, 2);
