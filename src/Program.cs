@@ -21,13 +21,13 @@ namespace ZalmeLia
             client.type = ServiceType.eDocument;
             DocumentService service = (DocumentService)client.CreateService(conf);
 
-            List<string> sortedList = GetFileNameResend();
+            List<string> resendList = GetFileNameResend();
 
-            if (sortedList != null && sortedList.Count > 0)
+            if (resendList != null && resendList.Count > 0)
             {
-                for (int i = 0; i < sortedList.Count; i++)
+                for (int i = 0; i < resendList.Count; i++)
                 {
-                    SendEdoc(service, sortedList[i]);
+                    SendEdoc(service, resendList[i]);
 
                 }
             }
@@ -37,7 +37,7 @@ namespace ZalmeLia
         }
         private static List<string> GetFileNameResend()
         {
-            List<string> fileName = new List<string>();
+            List<string> fileNames = new List<string>();
 
             using (OracleConnection con = new OracleConnection())
             {
@@ -54,10 +54,10 @@ namespace ZalmeLia
                 da.Fill(dt);
                 foreach (DataRow row in dt.Rows)
                 {
-                    fileName.Add(string.Format("{0}|{1}|{2}|{3}", row["TEN_FILE_EDOC"], row["MA_DINH_DANH_GUI"], row["SO_HIEU"], row["NGAY_BAN_HANH"]));
+                    fileNames.Add(string.Format("{0}|{1}|{2}|{3}", row["TEN_FILE_EDOC"], row["MA_DINH_DANH_GUI"], row["SO_HIEU"], row["NGAY_BAN_HANH"]));
                 }
             }
-            return fileName;
+            return fileNames;
         }
 
         private static void UpdateSendEdXML(string P_MA_DINH_DANH_GUI, string P_SO_HIEU, string P_NGAY_BAN_HANH, int P_TRANG_THAI_GUI)
